@@ -21,6 +21,14 @@ namespace UserValidity.Client.Components;
 
 public partial class App : ComponentBase
 {
+    [Inject] private IJSRuntime Js { get; set; } = default!;
+
+    /// <summary>
+    /// The profile's WeChat name, or "-" when none is set.
+    /// </summary>
+    private string DisplayWeChatName =>
+        string.IsNullOrWhiteSpace(Api.Profile?.WeChatName) ? "-" : Api.Profile.WeChatName;
+
     /// <summary>
     /// The track uses the complete style once the reply run has finished and the active style at
     /// all other times.
@@ -241,5 +249,46 @@ public partial class App : ComponentBase
                 _activeBettingGroupIndex = 0;
             Snackbar.Add("微信群已删除。", Severity.Success);
         });
+    }
+    /// <summary>
+    /// A failure clears today's draw; its message is shown only when showError is set, so the
+    /// loads after sign-in stay quiet.
+    /// </summary>
+    private async Task QueryTodayLotteryAsync(bool showError)
+    {
+        try
+        {
+            _lotteryToday = await Api.QueryTodayLotteryAsync();
+        }
+        catch (Exception ex)
+        {
+            _lotteryToday = null;
+            if (showError)
+                Snackbar.Add(ex.Message, Severity.Error);
+        }
+    }
+
+    /// <summary>
+    /// Loads the history page in _lotteryPage; on failure the previous page stays on screen.
+    /// </summary>
+    private async Task LoadLotteryHistoryAsync()
+    {
+        if (!Api.IsAuthenticated)
+            return;
+        try
+        {
+            _lotteryLoading = true;
+            var result = await Api.GetLotteryHistoryAsync(_lotteryPage, LotteryPageSize);
+            _lotteryHistory = result.Items;
+            _lotteryTotal = result.Total;
+        }
+        catch (Exception ex)
+        {
+            Snackbar.Add(ex.Message, Severity.Error);
+        }
+        finally
+        {
+            _lotteryLoading = false;
+        }
     }
 }
