@@ -273,8 +273,6 @@ public partial class App : ComponentBase
     /// </summary>
     private async Task LoadLotteryHistoryAsync()
     {
-        if (!Api.IsAuthenticated)
-            return;
         try
         {
             _lotteryLoading = true;
