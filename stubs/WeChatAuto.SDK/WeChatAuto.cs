@@ -1,6 +1,8 @@
 /*
- * Stand-in for the WeChatAuto library and the WeChat desktop client it drives. (skeleton: to be
- * finished under the WeChat issue)
+ * Stand-in for the WeChatAuto library (WeAutomation, WeChatClientFactory, WeChatClient) and for the
+ * WeChat desktop client it drives. Instead of a running client, each signed-in WeChat name is a
+ * folder and each of its groups a chat file in it (see WeChatDesktop.cs); reading a group returns
+ * the file's messages in a time window, and quoting a message appends the reply to the same file.
  */
 using Microsoft.Extensions.DependencyInjection;
 using WeAutoCommon.Configs;
@@ -8,6 +10,7 @@ using WeChatAuto.Models;
 
 namespace WeAutoCommon.Configs
 {
+    /// <summary>Kept only for the settings Form1 passes; the stand-in has no UI automation or OCR.</summary>
     public sealed class WeAutoConfig
     {
         public bool DebugMode { get; set; }
@@ -39,13 +42,43 @@ namespace WeChatAuto
 {
     public sealed class WeChatClientFactory
     {
-        public WeChatClient GetWeChatClient(string weChatName) => throw new NotImplementedException();
+        /// <summary>Throws when no WeChat is signed in under that name (no folder for it).</summary>
+        public WeChatClient GetWeChatClient(string weChatName)
+        {
+            var folder = WeChatDesktop.AccountFolder(weChatName);
+            if (!Directory.Exists(folder))
+                throw new InvalidOperationException($"未找到已登录的微信：{weChatName}。");
+            return new WeChatClient(weChatName, folder);
+        }
     }
 
     public sealed class WeChatClient
     {
-        public IReadOnlyList<ChatSimpleMessage> GetChatsByDate(string groupName, DateTime start, DateTime end) => throw new NotImplementedException();
+        private readonly string _weChatName;
+        private readonly string _folder;
 
-        public void QuoteSendMessage(string groupName, ChatSimpleMessage quoted, string reply) => throw new NotImplementedException();
+        internal WeChatClient(string weChatName, string folder)
+        {
+            _weChatName = weChatName;
+            _folder = folder;
+        }
+
+        /// <summary>Messages with start &lt;= time &lt;= end, in the chat's order.</summary>
+        public IReadOnlyList<ChatSimpleMessage> GetChatsByDate(string groupName, DateTime start, DateTime end) =>
+            WeChatDesktop.Read(_folder, groupName)
+                .Where(line => line.Time >= start && line.Time <= end)
+                .Select(line => new ChatSimpleMessage(line.Who, line.Text, line.Time))
+                .ToList();
+
+        /// <summary>
+        /// Quotes the group's latest message whose text equals quotedText and sends reply under it, as
+        /// the signed-in name, at the current time. Throws when the group holds no such message.
+        /// </summary>
+        public void QuoteSendMessage(string groupName, string quotedText, string reply)
+        {
+            var quoted = WeChatDesktop.Read(_folder, groupName).LastOrDefault(line => line.Text == quotedText)
+                ?? throw new InvalidOperationException($"群聊 {groupName} 中未找到要引用的消息：{quotedText}");
+            WeChatDesktop.Append(_folder, groupName, new ChatLine(_weChatName, reply, DateTime.Now, $"{quoted.Who}：{quoted.Text}"));
+        }
     }
 }
