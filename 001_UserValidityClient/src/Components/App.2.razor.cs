@@ -289,4 +289,10 @@ public partial class App : ComponentBase
             _lotteryLoading = false;
         }
     }
+
+    private async Task HandleLotteryPageChanged(int page)
+    {
+        _lotteryPage = page;
+        await LoadLotteryHistoryAsync();
+    }
 }
