@@ -1,10 +1,12 @@
 /*
  * Tests of the App view (App.razor) as the program joins it: bUnit renders, the server stand-in answers.
  */
+using System.Text.Json.Nodes;
 using AngleSharp.Dom;
 using Bunit;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
 using MudBlazor.Services;
 using UserValidity.Client.Components;
 using UserValidity.Client.Domain;
@@ -19,6 +21,8 @@ namespace UserValidity.Tests;
 /// </summary>
 public class AppViewTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
+    private static readonly string DrawDay = ServerFixture.DrawDate.ToString("yyyy-MM-dd");
+
     [Fact]
     public async Task SignIn_RegisteringSignsIn_MismatchedPasswordsAreRefused_ARestartRestoresAndPrefills()
     {
@@ -113,6 +117,41 @@ public class AppViewTests(ServerFixture server) : IClassFixture<ServerFixture>
         again.WaitForAssertion(() => Assert.Equal(["一群改"], again.FindAll(".wechat-group p").Select(p => p.TextContent)));
     }
 
+    [Fact]
+    public async Task Betting_FetchedRecordsAreListed_AFilterNarrows_TheDialogRefusesANonNumericAmount()
+    {
+        var api = await server.RegisterAsync();
+        await server.PayAsync(api);
+        var group = await api.CreateWeChatGroupAsync("看板群");
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WeChatStub", "Chats", "测试微信");
+        Directory.CreateDirectory(folder);
+        File.WriteAllLines(Path.Combine(folder, "看板群.jsonl"), new[] { ("甲", "福 123 各10", 20.1), ("乙", "体 456 共20", 20.2), ("丙", "大家好", 20.3) }
+            .Select(c => new JsonObject { ["who"] = c.Item1, ["text"] = c.Item2, ["time"] = ServerFixture.DrawDate.AddHours(c.Item3) }.ToJsonString()));
+        await using var ctx = NewContext();
+        var cut = ctx.Render<App>();
+        cut.WaitForElement(".lottery-draw");
+        Click(cut, () => cut.FindAll("#lottery-history .lottery-draw").First(d => d.TextContent.Contains(DrawDay)).QuerySelector("button")!);
+        cut.WaitForElement("#betting-summary");
+
+        Click(cut, "获取聊天记录");
+        cut.WaitForAssertion(() => Assert.Equal(3, cut.FindAll("tr.betting-record").Count));
+        Assert.Contains("共 3 条", cut.Find("#betting-pager").TextContent);
+
+        var gameFilter = cut.FindComponents<MudSelect<string>>().First(s => s.Instance.Label == "彩种");
+        await cut.InvokeAsync(() => gameFilter.Instance.ValueChanged.InvokeAsync("2"));
+        cut.WaitForAssertion(() => Assert.Equal("乙", cut.Find("tr.betting-record td").TextContent));
+        Assert.Single(cut.FindAll("tr.betting-record"));
+
+        Click(cut, "新增记录");
+        cut.WaitForElement("#betting-record-dialog");
+        Input(cut, () => Field(cut, "聊天内容"), "手工 777 各3");
+        Input(cut, () => Field(cut, "投注金额"), "十元");
+        Click(cut, "保存");
+        cut.WaitForAssertion(() => Assert.Contains("投注金额必须是数字。", cut.Markup));
+        Assert.NotEmpty(cut.FindAll("#betting-record-dialog"));
+        Assert.Equal(3, (await api.GetBettingRecordSummaryAsync(ServerFixture.DrawDate, group.Id)).TotalCount);
+    }
+
     /// <summary>The services Form1 registers, with the client pointed at the server stand-in.</summary>
     private BunitContext NewContext()
     {
@@ -151,6 +190,9 @@ public class AppViewTests(ServerFixture server) : IClassFixture<ServerFixture>
         Click(cut, () => Assert.Single(cut.FindAll("button"), b => b.TextContent.Trim() == button));
 
     private static void Input(IRenderedComponent<App> cut, Func<IElement> find, string value) => cut.WaitForAssertion(() => find().Input(value));
+
+    private static IElement Field(IRenderedComponent<App> cut, string label) =>
+        cut.FindComponents<MudTextField<string>>().First(f => f.Instance.Label == label).Find("input, textarea");
 
     private static async Task OpenTab(IRenderedComponent<App> cut, string text)
     {
