@@ -84,6 +84,21 @@ public class AppViewTests(ServerFixture server) : IClassFixture<ServerFixture>
         Click(cut, "保存时段");
         cut.WaitForAssertion(() => Assert.Contains("投注记录结束时间必须晚于开始时间。", cut.Markup));
         Assert.Null(ctx.Services.GetRequiredService<ClientBusinessStateService>().GetBettingChatTimeRange(api.Profile!.Id));
+        Input(cut, () => cut.FindAll("#chat-time-range input")[4], "21");
+        Input(cut, () => cut.FindAll("#chat-time-range input")[2], "22");
+        Click(cut, "保存时段");
+        cut.WaitForAssertion(() => Assert.Contains("福彩结束时间必须晚于开始时间且早于结束时间。", cut.Markup));
+        Input(cut, () => cut.FindAll("#chat-time-range input")[2], "21");
+        Input(cut, () => cut.FindAll("#chat-time-range input")[3], "10");
+        Click(cut, "保存时段");
+        cut.WaitForAssertion(() => Assert.Contains("投注记录时段已保存。", cut.Markup));
+        await using (var restarted = NewContext())
+        {
+            var again = restarted.Render<App>();
+            OpenTab(again, "账号");
+            again.WaitForAssertion(() => Assert.Equal(["20", "0", "21", "10", "21", "35"],
+                again.FindAll("#chat-time-range input").Select(i => i.GetAttribute("value"))));
+        }
 
         OpenTab(cut, "充值记录");
         cut.WaitForAssertion(() => Assert.Contains("暂无充值记录。", cut.Find("#recharge-records").TextContent));
@@ -118,7 +133,7 @@ public class AppViewTests(ServerFixture server) : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task Betting_FetchedRecordsAreListed_AFilterNarrows_TheDialogRefusesANonNumericAmount()
+    public async Task Betting_FetchedRecordsAreListed_AFilterNarrows_TheDialogRefusesANonNumericAmount_WinnersAreAnalysedAndReplied()
     {
         var api = await server.RegisterAsync();
         await server.PayAsync(api);
@@ -150,6 +165,19 @@ public class AppViewTests(ServerFixture server) : IClassFixture<ServerFixture>
         cut.WaitForAssertion(() => Assert.Contains("投注金额必须是数字。", cut.Markup));
         Assert.NotEmpty(cut.FindAll("#betting-record-dialog"));
         Assert.Equal(3, (await api.GetBettingRecordSummaryAsync(ServerFixture.DrawDate, group.Id)).TotalCount);
+        Click(cut, "取消");
+
+        Click(cut, "分析");
+        cut.WaitForAssertion(() => Assert.Contains("分析完成", cut.Markup));
+        Click(cut, "关闭");
+        cut.WaitForAssertion(() => Assert.Contains("状态：已分析", cut.Find("#betting-summary").TextContent));
+        Click(cut, "发送中奖回复");
+        cut.WaitForAssertion(() => Assert.Contains("将向“看板群”发送 2 条中奖回复", cut.Markup));
+        Click(cut, "确认发送");
+        cut.WaitForAssertion(() => Assert.Contains("发送完毕", cut.Markup));
+        var summary = await api.GetBettingRecordSummaryAsync(ServerFixture.DrawDate, group.Id);
+        Assert.Equal((2, 2, 0), (summary.WinningCount, summary.RepliedCount, summary.PendingReplyCount));
+        Assert.Equal(5, File.ReadAllLines(Path.Combine(folder, "看板群.jsonl")).Length);
     }
 
     /// <summary>The services Form1 registers, with the client pointed at the server stand-in.</summary>
@@ -194,7 +222,7 @@ public class AppViewTests(ServerFixture server) : IClassFixture<ServerFixture>
     private static IElement Field(IRenderedComponent<App> cut, string label) =>
         cut.FindComponents<MudTextField<string>>().First(f => f.Instance.Label == label).Find("input, textarea");
 
-    private static async Task OpenTab(IRenderedComponent<App> cut, string text)
+    private static void OpenTab(IRenderedComponent<App> cut, string text)
     {
         cut.WaitForElement(".mud-tab");
         Click(cut, () => cut.FindAll(".mud-tab").First(t => t.TextContent.Trim() == text));
