@@ -11,6 +11,7 @@ using MudBlazor.Services;
 using UserValidity.Client.Components;
 using UserValidity.Client.Domain;
 using UserValidity.Client.Services;
+using UserValidity.Server.Stub;
 using WeChatAuto.Services;
 
 namespace UserValidity.Tests;
@@ -130,6 +131,16 @@ public class AppViewTests(ServerFixture server) : IClassFixture<ServerFixture>
         var again = restarted.Render<App>();
         OpenTab(again, "微信群");
         again.WaitForAssertion(() => Assert.Equal(["一群改"], again.FindAll(".wechat-group p").Select(p => p.TextContent)));
+
+        // A failed group request on opening the tab is shown, and the view stays usable.
+        var store = server.App.Services.GetRequiredService<StubStore>();
+        lock (store)
+            store.Tokens.Clear();
+        OpenTab(again, "账号");
+        OpenTab(again, "微信群");
+        again.WaitForAssertion(() => Assert.Contains("401", again.Find(".mud-snackbar").TextContent));
+        OpenTab(again, "账号");
+        again.WaitForAssertion(() => Assert.Contains("退出登录", again.Find("#account").TextContent));
     }
 
     [Fact]
@@ -173,6 +184,8 @@ public class AppViewTests(ServerFixture server) : IClassFixture<ServerFixture>
         cut.WaitForAssertion(() => Assert.Contains("状态：已分析", cut.Find("#betting-summary").TextContent));
         Click(cut, "发送中奖回复");
         cut.WaitForAssertion(() => Assert.Contains("将向“看板群”发送 2 条中奖回复", cut.Markup));
+        // Leaving the page before confirming still sends to the draw and group confirmed.
+        Click(cut, "返回首页");
         Click(cut, "确认发送");
         cut.WaitForAssertion(() => Assert.Contains("发送完毕", cut.Markup));
         var summary = await api.GetBettingRecordSummaryAsync(ServerFixture.DrawDate, group.Id);

@@ -62,7 +62,7 @@ public partial class App : ComponentBase
         if (Api.IsAuthenticated)
         {
             LoadBettingChatTimeRangeSetting();
-            await LoadWeChatGroupsAsync();
+            await RunAsync(LoadWeChatGroupsAsync);
             await QueryTodayLotteryAsync(showError: false);
             await LoadLotteryHistoryAsync();
         }
@@ -91,7 +91,7 @@ public partial class App : ComponentBase
         if (index == 2)
             await LoadRecordsAsync();
         if (index == 3)
-            await LoadWeChatGroupsAsync();
+            await RunAsync(LoadWeChatGroupsAsync);
     }
 
     /// <summary>

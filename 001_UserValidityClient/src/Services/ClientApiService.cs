@@ -76,9 +76,13 @@ public sealed class ClientApiService
         if (authenticated)
         {
             if (string.IsNullOrWhiteSpace(Token))
+            {
+                client.Dispose();
                 throw new InvalidOperationException("请先登录。");
+            }
             if (TokenExpiresAt is { } expiresAt && expiresAt <= DateTime.Now)
             {
+                client.Dispose();
                 ClearSession(deleteStoredSession: true);
                 throw new InvalidOperationException("登录状态已过期，请重新登录。");
             }
