@@ -41,10 +41,10 @@ public class Form1 : Form
     {
         InitializeComponent();
 
-        Icon? extractAssociatedIcon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
-        if (extractAssociatedIcon is not null)
+        Icon? executableIcon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+        if (executableIcon is not null)
         {
-            Icon = extractAssociatedIcon;
+            Icon = executableIcon;
         }
 
         ServiceCollection services = new ServiceCollection();

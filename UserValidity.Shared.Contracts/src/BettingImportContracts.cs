@@ -44,7 +44,7 @@ public sealed record BettingChatImportItem(
     [property: Required] string ChatText,
     DateTime SentAt,
     string? Who,
-    UserValidity.Shared.Contracts.LotteryGameType? GameType);
+    LotteryGameType? GameType);
 
 public sealed record BettingChatAnalysisRequest(
     IReadOnlyList<BettingChatAnalysisItem> Items);

@@ -434,8 +434,8 @@ public sealed class ClientApiService
             throw new InvalidOperationException(await ReadErrorAsync(response, "聊天记录分析失败。"));
         }
         // A JSON null body throws, while an empty array is returned unchanged.
-        var results = await response.Content.ReadFromJsonAsync<IReadOnlyList<BettingChatAnalysisResult>>(_jsonOptions, cancellationToken);
-        return results ?? throw new InvalidOperationException("聊天记录分析响应为空。");
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<BettingChatAnalysisResult>>(_jsonOptions, cancellationToken)
+               ?? throw new InvalidOperationException("聊天记录分析响应为空。");
     }
 
     public async Task<IReadOnlyList<BettingRecordDto>> SaveBettingAnalysisResultsAsync(BettingAnalysisSaveBatchRequest request, CancellationToken cancellationToken = default)
@@ -447,8 +447,8 @@ public sealed class ClientApiService
         {
             throw new InvalidOperationException(await ReadErrorAsync(response, "投注分析结果保存失败。"));
         }
-        var records = await response.Content.ReadFromJsonAsync<IReadOnlyList<BettingRecordDto>>(_jsonOptions, cancellationToken);
-        return records ?? throw new InvalidOperationException("投注分析结果保存响应为空。");
+        return await response.Content.ReadFromJsonAsync<IReadOnlyList<BettingRecordDto>>(_jsonOptions, cancellationToken)
+               ?? throw new InvalidOperationException("投注分析结果保存响应为空。");
     }
 
     public async Task<BettingRecordDto> UpdateBettingRecordAsync(string id, BettingRecordSaveRequest request, CancellationToken cancellationToken = default)
