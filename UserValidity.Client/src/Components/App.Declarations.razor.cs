@@ -50,10 +50,3 @@ public partial class App : ComponentBase
         Failed
     }
 }
-
-public class _Imports
-{
-    protected void Execute()
-    {
-    }
-}
